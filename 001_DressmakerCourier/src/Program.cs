@@ -18,8 +18,9 @@ internal static class Program
         try
         {
             Dictionary<string, string> options = Options(args);
-            // The first argument that is not an option is the command; with none the courier runs.
-            string command = args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)) ?? "run";
+            // The first argument that is neither an option nor its value is the command; with none the
+            // courier runs.
+            string command = Positional(args).FirstOrDefault() ?? "run";
             switch (command)
             {
                 case "run": return Run(options);
@@ -65,6 +66,12 @@ internal static class Program
             }
         }
         return options;
+    }
+
+    // The arguments that are neither an option nor the value that follows one.
+    private static IEnumerable<string> Positional(string[] args)
+    {
+        return args.Where((a, i) => !a.StartsWith("--", StringComparison.Ordinal) && (i == 0 || !args[i - 1].StartsWith("--", StringComparison.Ordinal)));
     }
 
     private static PartyState Load(bool create)
@@ -117,7 +124,7 @@ internal static class Program
 
     private static int Pack(string[] args, Dictionary<string, string> options)
     {
-        List<string> paths = args.Where(a => !a.StartsWith("--", StringComparison.Ordinal)).Skip(1).ToList();
+        List<string> paths = Positional(args).Skip(1).ToList();
         if (paths.Count == 0) { Usage(); return 2; }
         uint seed = options.ContainsKey("seed") ? uint.Parse(options["seed"]) : RobePack.Seed;
         int size = options.ContainsKey("size") ? int.Parse(options["size"]) : RobePack.Size;
@@ -236,10 +243,12 @@ internal static class Program
                 }
             }
 
-            foreach (Robe robe in courier.RollOwed())
+            List<Robe> owed = courier.RollOwed();
+            int number = state.Robes.Count - owed.Count;
+            foreach (Robe robe in owed)
             {
                 changed = true;
-                Log("A robe is on its way to the party (#" + state.Robes.Count + ").");
+                Log("A robe is on its way to the party (#" + ++number + ").");
             }
             // State is saved only after changes, once per pass, after both messages and rolls are
             // folded in.
