@@ -36,15 +36,17 @@ namespace DressmakerCourier.Tests
         [Fact]
         public void ObserveSaveKeepsTheHighestTotalOfEachSaveLineOfTheLink()
         {
-            var courier = new PartyCourier(new PartyState { Code = LinkCode.Create().Code, Robes = { "DM1R001" } }, null, 1);
+            var courier = new PartyCourier(new PartyState { Code = LinkCode.Create().Code, Robes = { "DM1R001", "DM1R002" } }, null, 1);
             int stamp = courier.Link.Stamp;
             Assert.False(courier.ObserveSave(Save("save", stamp + 1, 1, 500, 0)));
+            Assert.True(courier.ObserveSave(Save("save", stamp, 1, 100, 1)));
+            // A robe received with no new gold is a change too, so the run saves it.
             Assert.True(courier.ObserveSave(Save("save", stamp, 1, 100, 5)));
             Assert.False(courier.ObserveSave(Save("save", stamp, 1, 80, 0)));
             Assert.True(courier.ObserveSave(Save("save", stamp, 2, 30, 0)));
             Assert.True(courier.ObserveSave(Save("sodsave", stamp, 1, 10, 0)));
             Assert.Equal(140, courier.BgGoldSent);
-            Assert.Equal(1, courier.State.RobesReceived);
+            Assert.Equal(2, courier.State.RobesReceived);
         }
 
         [Fact]

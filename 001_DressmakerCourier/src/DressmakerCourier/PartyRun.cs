@@ -238,6 +238,7 @@ namespace DressmakerCourier
             if (save.Global("DMCOUR_LINK") != Link.Stamp) return false;
             // Capped at the robes actually rolled so a stale or foreign count can never skip robes
             // not yet written.
+            int received = State.RobesReceived;
             State.RobesReceived = Math.Max(State.RobesReceived, Math.Min(State.Robes.Count, save.Global("DMCOUR_ROBES")));
             // Negative values are treated as zero so they cannot lower a stored total.
             long sent = Math.Max(0, save.Global("DMCOUR_SENT"));
@@ -245,8 +246,8 @@ namespace DressmakerCourier
             string key = save.Campaign + ":" + save.Global("DMCOUR_RUN");
             State.Sent.TryGetValue(key, out previous);
             // Only a larger total is kept, so reading an older backup or the same save again
-            // changes nothing.
-            if (sent <= previous) return false;
+            // changes nothing; a higher robe count alone is still a change, to be saved.
+            if (sent <= previous) return State.RobesReceived != received;
             State.Sent[key] = sent;
             return true;
         }

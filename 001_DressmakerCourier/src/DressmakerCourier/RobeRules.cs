@@ -358,7 +358,7 @@ namespace DressmakerCourier
             // for the floor price.
             if (points <= 0) return 10;
             // The price grows with the square of the net points and is rounded to a multiple of 5.
-            // For example, 3 points gives 50 + 108 = 158, which becomes 160, and 240 in bg2.
+            // For example, 3 points gives 50 + 108 = 158, which becomes 160, and 237 becomes 235 in bg2.
             double gold = 50 + 12.0 * points * points;
             if (game == "bg2") gold *= 1.5;
             return (int)(Math.Round(gold / 5) * 5);
