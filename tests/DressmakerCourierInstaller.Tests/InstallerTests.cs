@@ -74,9 +74,11 @@ namespace DressmakerCourierInstaller.Tests
             string game = Game(Home);
             string notGame = Started.Folder();
             Wizard wizard = null;
-            var ui = new Thread(() => { wizard = new Wizard(); Application.Run(wizard); });
+            bool shown = false;
+            // Shown, not IsHandleCreated: Mono sets the handle before the thread that Invoke posts to.
+            var ui = new Thread(() => { wizard = new Wizard(); wizard.Shown += delegate { shown = true; }; Application.Run(wizard); });
             ui.Start();
-            Started.Until(() => wizard != null && wizard.IsHandleCreated, () => "the wizard did not open");
+            Started.Until(() => shown, () => "the wizard did not open");
             Func<string, Control> control = name => wizard.Controls.Find(name, true).Single();
             Func<string> log = () => (string)wizard.Invoke((Func<string>)(() => control("log").Text));
             try
