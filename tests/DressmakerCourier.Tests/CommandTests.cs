@@ -87,7 +87,7 @@ namespace DressmakerCourier.Tests
             Assert.Equal(manifest.Robes.Select(r => r.Resref + ".ITM"), Directory.GetFiles(Path.Combine(pack, "itm")).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
             Assert.Contains("COPY ~dmrobes/itm/DM1R021.ITM~ ~override~", File.ReadAllText(Path.Combine(pack, "dmrobes.tp2")));
             foreach (string file in new[] { "M_DMCOUR.lua", "DMCOUR.menu" })
-                Assert.Equal(File.ReadAllText(Started.Checkout("001_DressmakerCourier/src/" + file)), File.ReadAllText(Path.Combine(pack, "override", file)));
+                Assert.Equal(File.ReadAllText(Started.Checkout("DressmakerCourier/src/" + file)), File.ReadAllText(Path.Combine(pack, "override", file)));
             Assert.Contains("  Cursed: 3\n  Shabby: 4\n  Plain: 4\n  Fine: 4\n  Rare: 3\n  Epic: 2\n  Legendary: 1", output.Replace("\r", ""));
         }
 

@@ -20,7 +20,7 @@ namespace DressmakerCourier.Tests
             Directory.CreateDirectory(Path.Combine(game, "override"));
             Directory.CreateDirectory(Path.Combine(game, "EEex_scripts"));
             foreach (string file in new[] { "M_DMCOUR.lua", "DMCOUR.menu" })
-                File.Copy(Started.Checkout("001_DressmakerCourier/src/" + file), Path.Combine(game, "override", file));
+                File.Copy(Started.Checkout("DressmakerCourier/src/" + file), Path.Combine(game, "override", file));
             var start = new ProcessStartInfo("luajit", "\"" + Started.Checkout("tests/DressmakerCourier.Tests/GameSide.lua") + "\" \"" + Started.Checkout("stubs/bgee.lua") + "\" " + name)
             {
                 WorkingDirectory = game,
