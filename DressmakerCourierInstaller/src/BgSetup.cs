@@ -204,7 +204,7 @@ namespace DressmakerCourier.Installer
 
                 // The robe pack is built right here, from this version of the courier, so a
                 // player reinstall always brings the code the installed program expects.
-                log("Writing the robe pack (" + 300 + " robes)...");
+                log("Writing the robe pack (" + RobePack.Size + " robes)...");
                 var writable = new Dictionary<string, string>
                 {
                     { "M_DMCOUR.lua", Text("M_DMCOUR.lua") },
@@ -212,7 +212,7 @@ namespace DressmakerCourier.Installer
                 };
                 // A fixed seed and count make every install generate the same 300 robes, so host
                 // and players agree.
-                RobePack.Write(RobeRules.Generate("bg1", 20261030u, 300), folder, writable, Version);
+                RobePack.Write(RobeRules.Generate("bg1", RobePack.Seed, RobePack.Size), folder, writable, Version);
                 // WeiDU picks the mod from the setup program's own name, so the DLC Merger copy of
                 // WeiDU renamed to setup-dmrobes.exe runs dmrobes.tp2.
                 File.Copy(mergerSetup, Path.Combine(folder, "setup-dmrobes.exe"), true);
@@ -335,7 +335,7 @@ namespace DressmakerCourier.Installer
             if (!File.Exists(conf)) File.WriteAllText(conf, "lang_dir = " + GameLanguage(folder) + Environment.NewLine);
             string logFile = Path.ChangeExtension(setup, ".debug")
                 ;
-            var start = new ProcessStartInfo(Path.Combine(folder, setup), arguments + " --no-exit-pause --noautoupdate --skip-at-view --log \"" + logFile + "\"")
+            var start = new ProcessStartInfo(Path.Combine(folder, setup), arguments + " " + Quiet + " --log \"" + logFile + "\"")
             {
                 WorkingDirectory = folder,
                 UseShellExecute = false,

@@ -178,7 +178,7 @@ namespace DressmakerCourier
     public sealed class PartyState
     {
         [DataMember] public string Code;
-        [DataMember] public string Server = "https://ntfy.sh";
+        [DataMember] public string Server = Relay.DefaultServer;
         [DataMember] public int Percent = 50;
         [DataMember] public double Rate = 1.0;
         /// <summary>
@@ -235,15 +235,15 @@ namespace DressmakerCourier
         {
             // Saves from a different link, or never linked, have another stamp and are ignored
             // entirely.
-            if (save.Global("DMCOUR_LINK") != Link.Stamp) return false;
+            if (save.Global(SaveGlobals.Link) != Link.Stamp) return false;
             // Capped at the robes actually rolled so a stale or foreign count can never skip robes
             // not yet written.
             int received = State.RobesReceived;
-            State.RobesReceived = Math.Max(State.RobesReceived, Math.Min(State.Robes.Count, save.Global("DMCOUR_ROBES")));
+            State.RobesReceived = Math.Max(State.RobesReceived, Math.Min(State.Robes.Count, save.Global(SaveGlobals.Robes)));
             // Negative values are treated as zero so they cannot lower a stored total.
-            long sent = Math.Max(0, save.Global("DMCOUR_SENT"));
+            long sent = Math.Max(0, save.Global(SaveGlobals.Sent));
             long previous;
-            string key = save.Campaign + ":" + save.Global("DMCOUR_RUN");
+            string key = save.Campaign + ":" + save.Global(SaveGlobals.Run);
             State.Sent.TryGetValue(key, out previous);
             // Only a larger total is kept, so reading an older backup or the same save again
             // changes nothing; a higher robe count alone is still a change, to be saved.

@@ -228,7 +228,7 @@ namespace DressmakerCourier
                 minus = Spend(game, Penalties, null, 8 + random.Next(15), random, values, 5);
                 // 30% chance of a bonus or two on top.
                 if (random.Next(100) < 30)
-                    plus = Spend(game, Traits, LeaningCodes[leaning], 2 + random.Next(4), random, values, 6);
+                    plus = Spend(game, Traits, LeaningCodes[leaning], 2 + random.Next(4), random, values, MaxEffects);
             }
             else
             {
@@ -251,7 +251,7 @@ namespace DressmakerCourier
                     budget += cost;
                 }
 
-                if ((int)rarity >= 5)
+                if (rarity >= Rarity.Epic)
                 {
                     Trait[] headline = Traits.Where(t => Headlines[leaning].Contains(t.Key)).ToArray();
                     // Only the top two rarities get a first pass limited to the leaning's headline
@@ -262,7 +262,7 @@ namespace DressmakerCourier
 
                 // The general pass spends what the headline pass left, and always at least 1
                 // point. Its effect cap of 6 counts the effects already on the robe.
-                plus += Spend(game, Traits, LeaningCodes[leaning], Math.Max(1, budget - plus), random, values, 6);
+                plus += Spend(game, Traits, LeaningCodes[leaning], Math.Max(1, budget - plus), random, values, MaxEffects);
             }
 
             // Points is the net value, with bonuses minus drawbacks or penalties, and it drives
@@ -279,7 +279,7 @@ namespace DressmakerCourier
             // Other robes get heavier appearances as rarity rises.
             robe.Appearance = robe.Cursed
                 ? new[] { "2W", "3W", "4W" }[random.Next(3)]
-                : (int)rarity <= 2 ? "2W" : (int)rarity <= 4 ? "3W" : "4W";
+                : rarity <= Rarity.Plain ? "2W" : rarity <= Rarity.Rare ? "3W" : "4W";
             // The colors are drawn after the effects and before the name. Reordering these draws
             // changes every later robe for the same seed.
             robe.Colors = new[] { random.Next(90), random.Next(90), random.Next(90) };
