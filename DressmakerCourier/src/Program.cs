@@ -198,7 +198,7 @@ internal static class Program
         // reproducible.
         var courier = new PartyCourier(state, pool, (uint)Guid.NewGuid().GetHashCode());
         LinkCode link = courier.Link;
-        var socket = new Relay(state.Server, link.Topic);
+        var relay = new Relay(state.Server, link.Topic);
         string lastInbox = null;
         long lastPublished = -1;
         int lastRobes = -1;
@@ -225,7 +225,7 @@ internal static class Program
                 nextRelayRead = DateTime.UtcNow.AddSeconds(15);
                 try
                 {
-                    foreach (RelayMessage message in socket.Poll())
+                    foreach (RelayMessage message in relay.Poll())
                     {
                         if (courier.ObserveMessage(message.Text))
                         {
@@ -272,7 +272,7 @@ internal static class Program
             {
                 try
                 {
-                    socket.Publish(link.Seal(Json.Encode(courier.Outgoing(ToUnix(DateTime.UtcNow)))));
+                    relay.Publish(link.Seal(Json.Encode(courier.Outgoing(ToUnix(DateTime.UtcNow)))));
                     // The markers are updated only after a successful publish, so a failed send is
                     // retried on the next pass.
                     lastPublished = courier.ShopGold;

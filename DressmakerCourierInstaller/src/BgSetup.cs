@@ -205,14 +205,14 @@ namespace DressmakerCourier.Installer
                 // The robe pack is built right here, from this version of the courier, so a
                 // player reinstall always brings the code the installed program expects.
                 log("Writing the robe pack (" + RobePack.Size + " robes)...");
-                var writable = new Dictionary<string, string>
+                var overrides = new Dictionary<string, string>
                 {
                     { "M_DMCOUR.lua", Text("M_DMCOUR.lua") },
                     { "DMCOUR.menu", Text("DMCOUR.menu") },
                 };
                 // A fixed seed and count make every install generate the same 300 robes, so host
                 // and players agree.
-                RobePack.Write(RobeRules.Generate("bg1", RobePack.Seed, RobePack.Size), folder, writable, Version);
+                RobePack.Write(RobeRules.Generate("bg1", RobePack.Seed, RobePack.Size), folder, overrides, Version);
                 // WeiDU picks the mod from the setup program's own name, so the DLC Merger copy of
                 // WeiDU renamed to setup-dmrobes.exe runs dmrobes.tp2.
                 File.Copy(mergerSetup, Path.Combine(folder, "setup-dmrobes.exe"), true);

@@ -40,9 +40,9 @@ namespace DressmakerCourier
 
             // Each robe colour becomes opcode 7 with one of these slot numbers; colours past the
             // third are dropped.
-            var colours = new[] { 5, 0, 4 };
-            for (int i = 0; i < robe.Colors.Length && i < colours.Length; i++)
-                effects.Add(Feature(7, robe.Colors[i], colours[i]));
+            var slots = new[] { 5, 0, 4 };
+            for (int i = 0; i < robe.Colors.Length && i < slots.Length; i++)
+                effects.Add(Feature(7, robe.Colors[i], slots[i]));
 
             // The file is the fixed 114-byte header followed by one 48-byte block per effect,
             // effects first and colours after, in list order.

@@ -395,19 +395,19 @@ namespace DressmakerCourier
 
         private static string Describe(Robe robe, IDictionary<Trait, int> values)
         {
-            StringBuilder effects = new StringBuilder();
-            effects.Append(robe.Cursed
+            StringBuilder description = new StringBuilder();
+            description.Append(robe.Cursed
                 ? "This robe arrived by courier from a dress shop far from the Sword Coast. Something went very wrong at the sewing table."
                 : "This robe arrived by courier from a dress shop far from the Sword Coast, stitched by hands that never held a sword.");
-            effects.Append("\n\nSTATISTICS:\n\n");
+            description.Append("\n\nSTATISTICS:\n\n");
             // Bonuses are listed before penalties, and each group is sorted by key, so the order
             // does not depend on dictionary order.
             foreach (KeyValuePair<Trait, int> pair in values.OrderByDescending(p => IsPenalty(p.Key) ? 0 : 1).ThenBy(p => p.Key.Key))
-                effects.Append(string.Format(CultureInfo.InvariantCulture, pair.Key.Text, pair.Value)).Append('\n');
+                description.Append(string.Format(CultureInfo.InvariantCulture, pair.Key.Text, pair.Value)).Append('\n');
             if (robe.Cursed)
-                effects.Append("Cursed: once worn, it cannot be removed until Remove Curse is cast on the wearer.\n");
-            effects.Append("\nWeight: ").Append(Weight(robe.Appearance)).Append("\n\nUsable by:\n Everyone");
-            return effects.ToString();
+                description.Append("Cursed: once worn, it cannot be removed until Remove Curse is cast on the wearer.\n");
+            description.Append("\nWeight: ").Append(Weight(robe.Appearance)).Append("\n\nUsable by:\n Everyone");
+            return description.ToString();
         }
 
         /// <summary>
