@@ -333,8 +333,7 @@ namespace DressmakerCourier.Installer
             string conf = Path.Combine(folder, "weidu.conf");
             // An existing weidu.conf is kept; a new one stops WeiDU from asking for a language.
             if (!File.Exists(conf)) File.WriteAllText(conf, "lang_dir = " + GameLanguage(folder) + Environment.NewLine);
-            string logFile = Path.ChangeExtension(setup, ".debug")
-                ;
+            string logFile = Path.ChangeExtension(setup, ".debug");
             var start = new ProcessStartInfo(Path.Combine(folder, setup), arguments + " " + Quiet + " --log \"" + logFile + "\"")
             {
                 WorkingDirectory = folder,
